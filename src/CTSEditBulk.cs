@@ -298,7 +298,7 @@ namespace MinoTia.EVS.CTSEditBulk
           dr["RelationName"] = "Relations";
           dr["includeReferencedCode"]=(codes[i].IncludeReferencedCode.value?1:0);
           dr["leafOnly"]=(codes[i].LeafOnly.value?1:0);
-          dr["directChildrenOnly"]=(codes[i].LeafOnly.value?1:0);
+          dr["directChildrenOnly"]=(codes[i].DirectChildrenOnly.value?1:0);
           dr["isHeadCode"]=0;
 
           dt.Rows.Add(dr);
@@ -586,7 +586,7 @@ namespace MinoTia.EVS.CTSEditBulk
       }
     }
 
-    private string GetConnectionString()
+    internal static string GetConnectionString()
     {
       System.DateTime timestamp = DateTime.UtcNow;
       if (IWTrace.IsEntryEnabled) { IWTrace.Entry(System.Reflection.MethodBase.GetCurrentMethod(), timestamp); }
@@ -622,7 +622,7 @@ namespace MinoTia.EVS.CTSEditBulk
     }
 
 
-    private string GetConnectionFromXml(XmlNode node)
+    private static string GetConnectionFromXml(XmlNode node)
     {
       System.DateTime timestamp = DateTime.UtcNow;
       if (IWTrace.IsEntryEnabled) { IWTrace.Entry(System.Reflection.MethodInfo.GetCurrentMethod(), timestamp); }
