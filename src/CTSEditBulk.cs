@@ -299,7 +299,7 @@ namespace MinoTia.EVS.CTSEditBulk
           dr["includeReferencedCode"]=(codes[i].IncludeReferencedCode.value?1:0);
           dr["leafOnly"]=(codes[i].LeafOnly.value?1:0);
           dr["directChildrenOnly"]=(codes[i].DirectChildrenOnly.value?1:0);
-          dr["isHeadCode"]=0;
+          dr["isHeadCode"]=(isHeadCode != null && isHeadCode[i]?1:0);
 
           dt.Rows.Add(dr);
         }
@@ -481,7 +481,6 @@ namespace MinoTia.EVS.CTSEditBulk
         // quotes are doubled before it is placed in the string.
         dataXml = dataXml.Replace(Environment.NewLine, "");
         dataXml = dataXml.Replace("'", "''");
-        dataXml = dataXml.Replace("\"", "''");
 
         sql.Append(" SET NOCOUNT ON");
         sql.Append(" DECLARE @hDoc INT");
@@ -556,25 +555,33 @@ namespace MinoTia.EVS.CTSEditBulk
           // Timeout is in seconds: 10800 s = 3 hours for one table's copy.
           sbc.BulkCopyTimeout = 10800;
           SqlCommand cmd = new SqlCommand();
-          SqlConnection oConnection = new SqlConnection(connectionString);
-          // Constraints on the target table are turned off only for the duration of the copy.
-          // Re-enabling with plain CHECK CONSTRAINT ALL (without WITH CHECK) does not revalidate
-          // the rows just loaded, and SQL Server marks those constraints as not trusted.
-          cmd.CommandText = "ALTER TABLE " + tableName + " NOCHECK CONSTRAINT ALL";
-          cmd.CommandType = CommandType.Text;
-          cmd.Connection = oConnection;
-          oConnection.Open();
-          cmd.ExecuteNonQuery();
-          oConnection.Close();
-          sbc.DestinationTableName = tableName;
-          sbc.WriteToServer(insertTable);
-          cmd.CommandText = "ALTER TABLE " + tableName + " CHECK CONSTRAINT ALL";
-          cmd.CommandType = CommandType.Text;
-          cmd.Connection = oConnection;
-          oConnection.Open();
-          cmd.ExecuteNonQuery();
-          oConnection.Close();
-
+          using (SqlConnection oConnection = new SqlConnection(connectionString))
+          {
+            // Constraints on the target table are turned off only for the duration of the copy,
+            // and turned on again when the copy fails. Re-enabling with plain CHECK CONSTRAINT ALL
+            // (without WITH CHECK) does not revalidate the rows just loaded, and SQL Server marks
+            // those constraints as not trusted.
+            cmd.CommandText = "ALTER TABLE " + tableName + " NOCHECK CONSTRAINT ALL";
+            cmd.CommandType = CommandType.Text;
+            cmd.Connection = oConnection;
+            oConnection.Open();
+            cmd.ExecuteNonQuery();
+            oConnection.Close();
+            sbc.DestinationTableName = tableName;
+            try
+            {
+              sbc.WriteToServer(insertTable);
+            }
+            finally
+            {
+              cmd.CommandText = "ALTER TABLE " + tableName + " CHECK CONSTRAINT ALL";
+              cmd.CommandType = CommandType.Text;
+              cmd.Connection = oConnection;
+              oConnection.Open();
+              cmd.ExecuteNonQuery();
+              oConnection.Close();
+            }
+          }
         }
       }
       finally
@@ -630,7 +637,7 @@ namespace MinoTia.EVS.CTSEditBulk
       {
         //Try to search the ConnectionString node
         if (node.Name == "ConnectionString")
-          return node.InnerXml;
+          return node.InnerText;
 
         if (node.HasChildNodes)
         {

@@ -3,7 +3,7 @@
 
 Usage: python3 stubs/sqlserver.py PORT db/schema.sql
 It listens on 127.0.0.1:PORT, keeps the schema's tables in memory and answers SqlClient for just what
-the service sends: login (no TLS, no password check), ALTER TABLE T NOCHECK/CHECK CONSTRAINT ALL,
+the service sends: login (no TLS, no password check), ALTER TABLE T NOCHECK/CHECK CONSTRAINT ALL (printed),
 SqlBulkCopy into T, SELECT * FROM T, stored-procedure calls (printed on its output
 with their parameters) and BulkTableInsert's OPENXML batch. An unknown table gives error 208.
 """
@@ -198,6 +198,7 @@ class Handler(socketserver.StreamRequestHandler):
         match = re.search(r'ALTER TABLE (\w+) (NO)?CHECK CONSTRAINT ALL', sql, re.I)
         if match:
             table(match.group(1))
+            print(match.group(0), flush=True)
             return done()
         match = re.search(r'select @@trancount; SET FMTONLY ON select \* from (\S+) SET FMTONLY OFF', sql, re.I)
         if match:

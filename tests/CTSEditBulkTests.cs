@@ -98,14 +98,20 @@ public class CTSEditBulkTests : IClassFixture<SqlServerStandIn>
       DirectChildrenOnly = new BL { value = directChildrenOnly }
     };
 
+    // A code longer than its column fails the copy.
+    Assert.Throws<InvalidOperationException>(() => new Service().InsertValueSet_CodeReferece(new ValueSetDescriptor { ValueSet_id = new ST { V = "VS0" } },
+      new List<ValueSetCodeReference> { code(new string('x', 101), true, true, false) }, null));
     new Service().InsertValueSet_CodeReferece(new ValueSetDescriptor { ValueSet_id = new ST { V = "VS1" } },
-      new List<ValueSetCodeReference> { code("A", true, true, false), code("B", false, false, true) }, null);
+      new List<ValueSetCodeReference> { code("A", true, true, false), code("B", false, false, true) }, new List<bool> { true, false });
 
-    Assert.Equal(new[] { "A isA Relations 1 1 0 0", "B isA Relations 0 0 1 0" },
+    Assert.Equal(new[] { "A isA Relations 1 1 0 1", "B isA Relations 0 0 1 0" },
       db.Rows("VOC_code_reference", "usedToBuildValueSet", "VS1").Select(row => string.Join(" ", row["referencesConceptCode"],
         row["association"], row["RelationName"], row["includeReferencedCode"], row["leafOnly"], row["directChildrenOnly"], row["isHeadCode"])));
-    int copied = db.LineIndex("bulk VOC_code_reference 2 rows");
-    Assert.InRange(copied, 0, db.LineIndex("rpc ReExpandValueSet @VALUE_SET_ID=VS1") - 1);
+    // The failed copy turned the constraints on again; the value set is re-expanded only after its copy.
+    int reExpanded = db.LineIndex("rpc ReExpandValueSet @VALUE_SET_ID=VS1");
+    lock (db.Output)
+      Assert.Equal(new[] { "CHECK", "NOCHECK", "bulk VOC_code_reference 2 rows", "CHECK" },
+        db.Output.GetRange(reExpanded - 4, 4).Select(line => line.Replace("ALTER TABLE VOC_code_reference ", "").Replace(" CONSTRAINT ALL", "")));
   }
 
   [Fact]
@@ -128,9 +134,9 @@ public class CTSEditBulkTests : IClassFixture<SqlServerStandIn>
     };
 
     insert(new[] { new[] { "S4", "K1", "old" }, new[] { "S4", "K2", "old" } });
-    insert(new[] { new[] { "S4", "K1", "new" }, new[] { "S4", "K3", "new" } });
+    insert(new[] { new[] { "S4", "K1", "new" }, new[] { "S4", "K3", "isn't old" } });
 
-    Assert.Equal(new[] { "K2 old", "K1 new", "K3 new" },
+    Assert.Equal(new[] { "K2 old", "K1 new", "K3 isn't old" },
       db.Rows("concept", "codingSchemeName", "S4").Select(row => row["conceptCode"] + " " + row["conceptStatus"]));
   }
 
