@@ -109,9 +109,10 @@ public class CTSEditBulkTests : IClassFixture<SqlServerStandIn>
         row["association"], row["RelationName"], row["includeReferencedCode"], row["leafOnly"], row["directChildrenOnly"], row["isHeadCode"])));
     // The failed copy turned the constraints on again; the value set is re-expanded only after its copy.
     int reExpanded = db.LineIndex("rpc ReExpandValueSet @VALUE_SET_ID=VS1");
+    string check = "ALTER TABLE VOC_code_reference CHECK CONSTRAINT ALL";
     lock (db.Output)
-      Assert.Equal(new[] { "CHECK", "NOCHECK", "bulk VOC_code_reference 2 rows", "CHECK" },
-        db.Output.GetRange(reExpanded - 4, 4).Select(line => line.Replace("ALTER TABLE VOC_code_reference ", "").Replace(" CONSTRAINT ALL", "")));
+      Assert.Equal(new[] { check, "ALTER TABLE VOC_code_reference NOCHECK CONSTRAINT ALL", "bulk VOC_code_reference 2 rows", check },
+        db.Output.GetRange(reExpanded - 4, 4));
   }
 
   [Fact]
