@@ -643,8 +643,7 @@ namespace MinoTia.EVS.CTSEditBulk
         {
           foreach (XmlNode childnode in node.ChildNodes)
           {
-            string connection = null;
-            connection = GetConnectionFromXml(childnode);
+            string connection = GetConnectionFromXml(childnode);
             if (connection != null) return connection;
           }
         }
