@@ -144,9 +144,9 @@ namespace MinoTia.EVS.CTSEditBulk
           conceptTable.Rows.Add(cr);
 
           //conceptProperty
-          if (concept[i].HasProperties != null && ((List<ConceptProperty>)concept[i].HasProperties).Count != 0)
+          if (concept[i].HasProperties != null && concept[i].HasProperties.Count != 0)
           {
-            foreach (ConceptProperty cp in (List<ConceptProperty>)concept[i].HasProperties)
+            foreach (ConceptProperty cp in concept[i].HasProperties)
             {
               // Properties with a null or empty value are dropped. Designations below are not
               // filtered this way.
@@ -168,9 +168,9 @@ namespace MinoTia.EVS.CTSEditBulk
           }
 
           //conceptDesignation as text preperties
-          if (concept[i].DesignatedBy != null && ((List<ConceptDesignation>)concept[i].DesignatedBy).Count != 0)
+          if (concept[i].DesignatedBy != null && concept[i].DesignatedBy.Count != 0)
           {
-            foreach (ConceptDesignation cd in (List<ConceptDesignation>)concept[i].DesignatedBy)
+            foreach (ConceptDesignation cd in concept[i].DesignatedBy)
             {
               DataRow pr = conceptPropertyTable.NewRow();
               pr["codingSchemeName"] = concept[i].Concept_id.CodeSystem_id;
@@ -190,9 +190,9 @@ namespace MinoTia.EVS.CTSEditBulk
 
 
           //conceptAssociationsTable
-          if (concept[i].SourceFor != null && ((List<ConceptRelationship>)concept[i].SourceFor).Count != 0)
+          if (concept[i].SourceFor != null && concept[i].SourceFor.Count != 0)
           {
-            foreach (ConceptRelationship cr2 in (List<ConceptRelationship>)concept[i].SourceFor)
+            foreach (ConceptRelationship cr2 in concept[i].SourceFor)
             {
               // A relationship in SourceFor may leave its source null, in which case the current
               // concept is taken as the source. A non-null source that names a different concept
@@ -220,9 +220,9 @@ namespace MinoTia.EVS.CTSEditBulk
               conceptAssociationsTable.Rows.Add(ca);
             }
           }
-          if (concept[i].TargetOf != null && ((List<ConceptRelationship>)concept[i].TargetOf).Count != 0)
+          if (concept[i].TargetOf != null && concept[i].TargetOf.Count != 0)
           {
-            foreach (ConceptRelationship cr2 in (List<ConceptRelationship>)concept[i].TargetOf)
+            foreach (ConceptRelationship cr2 in concept[i].TargetOf)
             {
               // Mirror of the SourceFor check: the target must be null or the current concept. The
               // source, however, is read unconditionally below.
@@ -291,10 +291,8 @@ namespace MinoTia.EVS.CTSEditBulk
           // Every row belongs to the one value set passed in. The set's id is not read from the
           // individual code references.
           dr["usedToBuildValueSet"] = valueSet.ValueSet_id.V;
-          // Both codes are cast to BIN; a code of another runtime type throws InvalidCastException
-          // here.
-          dr["referencesConceptCode"] = ((BIN)codes[i].Referenced_code).text;
-          dr["association"]=((BIN)codes[i].Relationship_code).text;
+          dr["referencesConceptCode"] = codes[i].Referenced_code.text;
+          dr["association"]=codes[i].Relationship_code.text;
           dr["RelationName"] = "Relations";
           dr["includeReferencedCode"]=(codes[i].IncludeReferencedCode.value?1:0);
           dr["leafOnly"]=(codes[i].LeafOnly.value?1:0);
